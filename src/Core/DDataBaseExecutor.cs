@@ -15,7 +15,8 @@ namespace Downloader.Core
 		{
 			INSERT = 0,  //挿入
 			UPDATE,        //更新
-			OTHER //上記以外
+			OTHER, //上記以外
+			UNEXIST = INSERT  //レコードなし（INSERT と同じ）
 		}
 
 		//OleDb データベースへの接続オブジェクト

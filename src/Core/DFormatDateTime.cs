@@ -124,20 +124,20 @@ namespace Downloader.Core
 
 					//"yyyy/M/d";
 				case 4:
-					// Single-letter "M" and "d" are passed to DateTime.ToString alone, which .NET
-					// treats as standard patterns rather than the month or day number.
-					retStr = dt.Year.ToString() + "/" + dt.ToString("M") + "/" + dt.ToString("d");
+					// "%M", "%d" and "%H" are the month, day and hour numbers without leading zeros;
+					// a lone "M", "d" or "H" would be read as a standard pattern.
+					retStr = dt.Year.ToString() + "/" + dt.ToString("%M") + "/" + dt.ToString("%d");
 					break;
 
 					//"yyyy/M/";
 				case 5:
-					retStr = dt.Year.ToString() + "/" + dt.ToString("M") + "/";
+					retStr = dt.Year.ToString() + "/" + dt.ToString("%M") + "/";
 					break;
 
 					//"yyyy/M/d H:mm";
 				case 6:
-					retStr = dt.Year.ToString() + "/" + dt.ToString("M") + "/" + dt.ToString("d") + " "
-						+ dt.ToString("H") + ":" + dt.ToString("mm");
+					retStr = dt.Year.ToString() + "/" + dt.ToString("%M") + "/" + dt.ToString("%d") + " "
+						+ dt.ToString("%H") + ":" + dt.ToString("mm");
 					break;
 
 					//"yy/MM/dd";
@@ -164,7 +164,7 @@ namespace Downloader.Core
 
 					//"M/d";
 				case 11:
-					retStr = dt.ToString("M") + "/" + dt.ToString("d");
+					retStr = dt.ToString("%M") + "/" + dt.ToString("%d");
 					break;
 
 					//"HH:mm:ss";
@@ -179,7 +179,7 @@ namespace Downloader.Core
 
 					//"H:mm";
 				case 14:
-					retStr = dt.ToString("H") + ":" + dt.ToString("mm");
+					retStr = dt.ToString("%H") + ":" + dt.ToString("mm");
 					break;
 
 					//"MM/dd HH:mm"

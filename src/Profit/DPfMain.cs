@@ -158,6 +158,9 @@ namespace Downloader.Profit
 		private System.Windows.Forms.NotifyIcon notifyIcon;
 		private System.ComponentModel.IContainer components;
 		private System.Windows.Forms.ContextMenu contextMenu;
+		private System.Windows.Forms.MenuItem menuItem2;
+		private System.Windows.Forms.MenuItem menuItem3;
+		private System.Windows.Forms.MenuItem menuItem4;
 		private System.Windows.Forms.MenuItem menuItem5;
 		private IntPtr mEventPtr		= IntPtr.Zero;
 		private IntPtr mEventPtr_AutoDL	= IntPtr.Zero;
@@ -237,6 +240,9 @@ namespace Downloader.Profit
 			System.Resources.ResourceManager resources = new System.Resources.ResourceManager(typeof(DPfMain));
 			this.notifyIcon = new System.Windows.Forms.NotifyIcon(this.components);
 			this.contextMenu = new System.Windows.Forms.ContextMenu();
+			this.menuItem2 = new System.Windows.Forms.MenuItem();
+			this.menuItem3 = new System.Windows.Forms.MenuItem();
+			this.menuItem4 = new System.Windows.Forms.MenuItem();
 			this.menuItem5 = new System.Windows.Forms.MenuItem();
 			this.timer = new System.Windows.Forms.Timer(this.components);
 			this.imageList = new System.Windows.Forms.ImageList(this.components);
@@ -254,12 +260,33 @@ namespace Downloader.Profit
 			// contextMenu
 			// 
 			this.contextMenu.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+                                                                                        this.menuItem2,
+                                                                                        this.menuItem3,
+                                                                                        this.menuItem4,
                                                                                         this.menuItem5});
 			this.contextMenu.Popup += new System.EventHandler(this.contextMenu_Popup);
 			// 
+			// menuItem2
+			// 
+			this.menuItem2.Index = 0;
+			this.menuItem2.Text = "設定(&S)";
+			this.menuItem2.Click += new System.EventHandler(this.menuItem2_Click);
+			// 
+			// menuItem3
+			// 
+			this.menuItem3.Index = 1;
+			this.menuItem3.Text = "最適化(&O)";
+			this.menuItem3.Click += new System.EventHandler(this.menuItem3_Click);
+			// 
+			// menuItem4
+			// 
+			this.menuItem4.Index = 2;
+			this.menuItem4.Text = "ダウンロード(&D)";
+			this.menuItem4.Click += new System.EventHandler(this.menuItem4_Click);
+			// 
 			// menuItem5
 			// 
-			this.menuItem5.Index = 0;
+			this.menuItem5.Index = 3;
 			this.menuItem5.Text = "終了(&X)";
 			this.menuItem5.Click += new System.EventHandler(this.menuItem5_Click);
 			// 
@@ -1072,6 +1099,10 @@ namespace Downloader.Profit
 			// CreateDownloadForm, so the flag must not change after that call.
 			if(!mStockflag){
 				mDownload.OnTimer(timer.Interval);
+				//自動ダウンロードのチェック（30秒毎）
+				if(mDLCheckChecker.OnTimer(timer.Interval)){
+					this.AutoCheck();
+				}
 			}else{
 				mStockDownload.OnTimer(timer.Interval);
 			}
