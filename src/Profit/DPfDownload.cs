@@ -1043,7 +1043,9 @@ namespace Downloader.Profit {
         {
             // Closing a visible form is turned into hiding, so the instance and its communicator
             // subscriptions survive for the next download. A hidden form closes normally.
-            if(this.Visible) {
+            // Mono's Application.Exit raises Closing as well and gives up when it is cancelled, which
+            // .NET does not do; there the window closes with the application.
+            if(this.Visible && !new System.Diagnostics.StackTrace().ToString().Contains("System.Windows.Forms.Application.Exit")) {
                 e.Cancel = true;
                 this.Hide();
             }

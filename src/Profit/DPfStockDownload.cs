@@ -1421,7 +1421,9 @@ namespace Downloader.Profit
         {
             // A visible window hides instead of closing, so the form and its controls remain for
             // communicator events that still arrive. Only a hidden form actually closes.
-            if (this.Visible == true)
+            // Mono's Application.Exit raises Closing as well and gives up when it is cancelled, which
+            // .NET does not do; there the window closes with the application.
+            if (this.Visible == true && !new System.Diagnostics.StackTrace().ToString().Contains("System.Windows.Forms.Application.Exit"))
             {
                 e.Cancel = true;
                 this.Hide();

@@ -195,14 +195,21 @@ namespace AxGXDLLib
 			}
 		}
 
+		/// <summary>
+		/// Stops the worker without raising events (not from the finalizer: the worker thread may
+		/// be stopped by then while it holds the queue).
+		/// </summary>
 		protected override void Dispose(bool disposing)
 		{
-			lock (mQueue)
+			if (disposing)
 			{
-				mDisposed = true;
-				mCancel = true;
-				mQueue.Clear();
-				Monitor.PulseAll(mQueue);
+				lock (mQueue)
+				{
+					mDisposed = true;
+					mCancel = true;
+					mQueue.Clear();
+					Monitor.PulseAll(mQueue);
+				}
 			}
 			base.Dispose(disposing);
 		}
@@ -220,9 +227,12 @@ namespace AxGXDLLib
 			}
 		}
 
+		/// <summary>
+		/// The port comes as a 16-bit short: ports above 32767 arrive negative.
+		/// </summary>
 		private static string ServerUrl(string host, string directory, short port)
 		{
-			return "http://" + host + ":" + port + "/" + directory;
+			return "http://" + host + ":" + (ushort)port + "/" + directory;
 		}
 
 		private void Enqueue(Action request)
