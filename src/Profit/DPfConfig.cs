@@ -612,6 +612,9 @@ namespace Downloader.Profit
 				// The main form is closed first, then the whole message loop ends.
 				mMain.Close();
 				Application.Exit();
+				// Under Mono an Application.Exit inside a modal dialog ends only the dialog's loop, so
+				// it is called again once the main loop is idle.
+				Application.Idle += delegate { Application.Exit(); };
 			}
 		}
 

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using Xunit;
 
@@ -19,12 +20,19 @@ namespace Downloader.Tests
 	public static class Child
 	{
 		private static bool sInChild;
+		private static IntPtr sDisplay;
 
 		public static bool Spawn(object test, [CallerMemberName] string method = null)
 		{
 			if (sInChild)
 			{
 				return false;
+			}
+			// An X server resets when its last client leaves and refuses connections meanwhile, so
+			// the parent stays a client while the children come and go.
+			if (sDisplay == IntPtr.Zero)
+			{
+				sDisplay = XOpenDisplay(IntPtr.Zero);
 			}
 			string exe = new Uri(typeof(Child).Assembly.CodeBase).LocalPath;	// not the shadow copy
 			string config = Path.Combine(Path.GetTempPath(), "downloader-test-" + Guid.NewGuid().ToString("N"));
@@ -66,7 +74,6 @@ namespace Downloader.Tests
 		public static int Main(string[] args)
 		{
 			sInChild = true;
-			int code = 0;
 			try
 			{
 				object test = Activator.CreateInstance(Type.GetType(args[0], true));
@@ -74,12 +81,24 @@ namespace Downloader.Tests
 			}
 			catch (TargetInvocationException e)
 			{
-				Console.WriteLine(e.InnerException);
-				code = 1;
+				End(e.InnerException.ToString(), 1);
 			}
-			Console.Out.Flush();
-			Environment.Exit(code);
-			return code;
+			End("", 0);
+			return 0;
 		}
+
+		/// <summary>
+		/// Ends the child at once. Mono's shutdown finalizes forms after the fonts they lay out with,
+		/// which can end the process with an error after the test has passed; so it is skipped.
+		/// </summary>
+		public static void End(string output, int code)
+		{
+			Console.WriteLine(output);
+			Console.Out.Flush();
+			_exit(code);
+		}
+
+		[DllImport("libc")] private static extern void _exit(int code);
+		[DllImport("libX11")] private static extern IntPtr XOpenDisplay(IntPtr name);
 	}
 }

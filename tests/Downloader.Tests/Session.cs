@@ -125,9 +125,7 @@ namespace Downloader.Tests
 			timer.Start();
 			System.Threading.Timer watchdog = new System.Threading.Timer(delegate
 			{
-				Console.WriteLine("The program did not end. Messages: " + string.Join(" | ", Messages.ToArray()) + "; steps left: " + mSteps.Count);
-				Console.Out.Flush();
-				Environment.Exit(2);
+				Child.End("The program did not end. Messages: " + string.Join(" | ", Messages.ToArray()) + "; steps left: " + mSteps.Count, 2);
 			}, null, 70000, System.Threading.Timeout.Infinite);
 			try
 			{
@@ -162,7 +160,18 @@ namespace Downloader.Tests
 			// a step waits for the message boxes to close, as a user would
 			if (mSteps.Count > 0 && !Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name == "MessageBoxForm") && mSteps.Peek().Key())
 			{
-				mInvoker.BeginInvoke(mSteps.Dequeue().Value);
+				Action step = mSteps.Dequeue().Value;
+				mInvoker.BeginInvoke((Action)(() =>
+				{
+					try
+					{
+						step();
+					}
+					catch (Exception e)
+					{
+						Child.End(e.ToString(), 1);
+					}
+				}));
 			}
 		}
 
