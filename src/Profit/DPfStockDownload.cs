@@ -750,6 +750,9 @@ namespace Downloader.Profit
 						lblMsg.Text = "リストア処理が完了しました。";
 					}
 					mMain.EndDownload();
+					// Closed as on every other way out, so that its tray icon goes with it (under Mono an
+					// icon left to the finalizer holds up the end of the process).
+					mMain.Close();
 					Application.Exit();
 				}
 				else

@@ -196,8 +196,9 @@ namespace AxGXDLLib
 		}
 
 		/// <summary>
-		/// Stops the worker without raising events (not from the finalizer: the worker thread may
-		/// be stopped by then while it holds the queue).
+		/// Stops the worker without raising events. Nothing is done from the finalizer, which runs
+		/// when the program ends without disposing the control: the worker may be stopped by then
+		/// while it holds the queue, and under Mono the window can't be destroyed from that thread.
 		/// </summary>
 		protected override void Dispose(bool disposing)
 		{
@@ -210,8 +211,8 @@ namespace AxGXDLLib
 					mQueue.Clear();
 					Monitor.PulseAll(mQueue);
 				}
+				base.Dispose(disposing);
 			}
-			base.Dispose(disposing);
 		}
 
 		#region worker
