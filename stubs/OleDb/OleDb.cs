@@ -23,7 +23,7 @@ namespace System.Data.OleDb
 		/// The file named by "Data Source=" in a Jet connection string; backslashes there are
 		/// Windows separators.
 		/// </summary>
-		public static string DataSourcePath(string connectionString)
+		internal static string DataSourcePath(string connectionString)
 		{
 			foreach (string part in connectionString.Split(';'))
 			{
@@ -81,7 +81,7 @@ namespace System.Data.OleDb
 		private OleDbConnection mConnection;
 		private OleDbTransaction mTransaction;
 
-		public OleDbCommand()
+		internal OleDbCommand()
 		{
 			mParameters = new OleDbParameterCollection(mCommand);
 		}

@@ -27,7 +27,7 @@ namespace Downloader.Tests
 		public static readonly string UserMdb = Path.Combine(Application.UserAppDataPath, "user.mdb");
 
 		public readonly int Port;
-		public StandIn.Server Server;
+		public readonly StandIn.Server Server;
 		/// <summary>The texts of the message boxes shown, in order.</summary>
 		public readonly List<string> Messages = new List<string>();
 
