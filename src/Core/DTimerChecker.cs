@@ -44,16 +44,15 @@ namespace Downloader.Core
 		{
 			if(mEnabled)
 			{
-				// The count is compared before the interval is added, so a hit is reported one
-				// call late. For example, with a target of 1000 and 300 per call, the count reads
-				// 0, 300, 600, 900 and 1200, and true comes on the fifth call. A target of 0
-				// returns true on every call.
+				// The interval is added before the count is compared. For example, with a target of
+				// 1000 and 300 per call, the count reads 300, 600, 900 and 1200, and true comes on
+				// the fourth call. A target of 0 returns true on every call.
+				mCount += interval;
 				if(mCount >= mTargetInterval)
 				{
 					mCount = 0;				//初期化
 					return true;
 				}
-				mCount += interval;
 				return false;
 			}
 			return false;

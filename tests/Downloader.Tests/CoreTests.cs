@@ -58,15 +58,15 @@ namespace Downloader.Tests
 		}
 
 		[Fact]
-		public void TimerCheckerReportsTheIntervalOneCallLate()
+		public void TimerCheckerReportsTheIntervalOnceReached()
 		{
 			DTimerChecker checker = new DTimerChecker(1000);
 			Assert.False(checker.OnTimer(300));
 			checker.Enabled = true;
 			bool[] calls = { checker.OnTimer(300), checker.OnTimer(300), checker.OnTimer(300), checker.OnTimer(300), checker.OnTimer(300), checker.OnTimer(300) };
-			Assert.Equal(new[] { false, false, false, false, true, false }, calls);
+			Assert.Equal(new[] { false, false, false, true, false, false }, calls);
 			checker.Enabled = true;
-			Assert.False(checker.OnTimer(1000));
+			Assert.True(checker.OnTimer(1000));
 			Assert.True(checker.OnTimer(1000));
 			Assert.True(new DTimerChecker(0) { Enabled = true }.OnTimer(1));
 		}
