@@ -505,7 +505,7 @@ namespace Downloader.Profit {
                     return;
                 }
 
-                // A timing flag of 2 on any entry but the last aborts the run. The third
+                // A timing flag of 2 on any entry aborts the run. The third
                 // RequestData argument is the index of the last entry.
                 if (ChkDLFile(mArrTimingFlg, mFileCount))
                 {
@@ -564,8 +564,7 @@ namespace Downloader.Profit {
         //月次ファイルに更新があった場合：false　月次ファイルに更新がなかった場合：true
         private bool ChkDLFile(System.Collections.ArrayList mArrTimingFlg, int fileCount)
         {
-            // The last list entry is never examined, because the loop stops at fileCount - 1.
-            for (int i = 0; i < fileCount - 1; i++)
+            for (int i = 0; i < fileCount; i++)
             {
                 if ((int)mArrTimingFlg[i] == 2) return false;
             }

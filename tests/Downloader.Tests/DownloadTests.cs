@@ -97,7 +97,7 @@ namespace Downloader.Tests
 		}
 
 		[Fact]
-		public void AutomaticDownloadWithLimitRefusesAMonthlyFileBeforeTheLast()
+		public void AutomaticDownloadWithLimitRefusesAMonthlyFileAnywhereInTheList()
 		{
 			if (Child.Spawn(this)) return;
 			using (Session session = new Session())
@@ -108,6 +108,16 @@ namespace Downloader.Tests
 				Assert.Equal(new[] { "月次ファイルが存在します。手動にてダウンロードを行って下さい。" }, session.Messages);
 				Assert.Equal(0, Session.Rows());
 			}
+			string data = Session.CopyData();
+			File.WriteAllText(Path.Combine(data, "M202612.txt"), "1301,20261204,1,1,1,1,1\n");
+			using (Session session = new Session(data))
+			{
+				CheckFlag("1");
+				session.Run("-eda");
+				Assert.Equal(new[] { "月次ファイルが存在します。手動にてダウンロードを行って下さい。" }, session.Messages);
+				Assert.Equal(0, Session.Rows());
+			}
+			Directory.Delete(data, true);
 		}
 
 		[Fact]

@@ -297,6 +297,18 @@ namespace Downloader.Tests
 			}
 		}
 
+		/// <summary>A new data folder for the stand-in server with a copy of its data files.</summary>
+		public static string CopyData()
+		{
+			string data = Path.Combine(Path.GetTempPath(), "data-" + Path.GetRandomFileName());
+			Directory.CreateDirectory(data);
+			foreach (string file in Directory.GetFiles(Path.Combine(Folder, "data")))
+			{
+				File.Copy(file, Path.Combine(data, Path.GetFileName(file)));
+			}
+			return data;
+		}
+
 		public static int Rows(string stockCode = null)
 		{
 			return int.Parse(Value(ChartMdb, "SELECT COUNT(*) FROM FOUR_PRICE WHERE ? IS NULL OR stock_code = ?", (object)stockCode ?? DBNull.Value, (object)stockCode ?? DBNull.Value));
