@@ -1085,10 +1085,9 @@ namespace Downloader.Profit
 			if(mAnimeChecker.OnTimer(timer.Interval)){//アニメーションの実行
 				if(this.mNowDownloading){
 					mIconStep++;
-					// Four images fill indices 0..3 (step goes 0,1,2,3 then wraps to 0), so the
-					// image list must hold at least four icons; the constructor check only
-					// guarantees three.
-					if(mIconStep > MAX_ICON){
+					// Three images fill indices 0..2 (step goes 0,1,2 then wraps to 0), as the
+					// constructor check guarantees.
+					if(mIconStep >= MAX_ICON){
 						mIconStep = 0;
 					}
 					notifyIcon.Icon = ActiveIcon;
