@@ -745,11 +745,7 @@ namespace Downloader.Profit
 			mAnimeChecker.Enabled = false;
 			notifyIcon.Text = DSetupMgr.Instance.AppName + " ダウンロードツール";
 			notifyIcon.Icon = this.Icon;
-			// NowDownloading is reset here only for automatic runs; other callers must clear it
-			// themselves.
-			if(mAutoDLFlag){
-				NowDownloading = false;
-			}
+			NowDownloading = false;
 			mAutoDLFlag = false;
 			mDLCheckChecker.Enabled = true;
 		}

@@ -114,17 +114,32 @@ namespace Downloader.Tests
 		}
 
 		[Fact]
-		public void TrayMenuDownloadRegistersTheListedFiles()
+		public void TrayDownloadsRunAgainInOneSessionAndSettingsSaveAfter()
 		{
 			if (Child.Spawn(this)) return;
-			using (Session session = new Session())
+			string data = Session.CopyData();
+			using (Session session = new Session(data))
 			{
-				session.Answer(Ask, DialogResult.Yes);
+				session.Answer(Ask, DialogResult.Yes).Answer(Ask, DialogResult.Yes);
 				Resident(session).Then(() => true, () => Session.ClickMenu("ダウンロード"))
-					.Then(() => Session.Rows() == 12, Application.Exit);
+					.Then(() => Session.Rows() == 12 && !Session.Shown<DPfDownload>().Controls.Find("cmdCancel", true)[0].Enabled, () =>
+					{
+						Session.Click(Session.Shown<DPfDownload>(), "cmdClose");
+						File.WriteAllText(Path.Combine(data, "D20261204.txt"), "1301,20261204,1,1,1,1,1\n7203,20261204,1,1,1,1,1\n");
+					})
+					.Then(() => Session.Shown<DPfDownload>() == null, Session.DoubleClickTray)
+					.Then(() => Session.Rows() == 14 && !Session.Shown<DPfDownload>().Controls.Find("cmdCancel", true)[0].Enabled, () => Session.ClickMenu("設定"))
+					.Then<DPfConfig>(form =>
+					{
+						Set(form, true, true, 1, 0);
+						Session.Click(form, "cmdOK");
+					})
+					.Then(() => Session.Shown<DPfConfig>() == null, Application.Exit);
 				session.Run("-s");
-				Assert.Equal(new[] { Ask }, session.Messages);
+				Assert.Equal(new[] { Ask, Ask }, session.Messages);
+				Assert.StartsWith("11", Session.Value(Session.UserMdb, Settings));
 			}
+			Directory.Delete(data, true);
 		}
 
 		[Fact]
