@@ -102,8 +102,15 @@ namespace StandIn
 			catch (Exception e)
 			{
 				Console.Error.WriteLine(e);
-				response.StatusCode = 500;
-				response.Close();
+				try
+				{
+					response.StatusCode = 500;
+					response.Close();
+				}
+				catch (Exception)
+				{
+					response.Abort();		// the client has gone in the middle of the answer
+				}
 			}
 		}
 

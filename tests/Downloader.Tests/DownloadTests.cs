@@ -121,23 +121,34 @@ namespace Downloader.Tests
 		}
 
 		[Fact]
-		public void CancelKeepsTheOldDates()
+		public void CancelKeepsTheOldDatesAndTheNextDownloadRuns()
 		{
 			if (Child.Spawn(this)) return;
-			using (Session session = new Session(pause: 400))
+			// a data file of several 4 KB answers, listed first, so that 中止 leaves it half sent
+			string data = Session.CopyData();
+			System.Random random = new System.Random(1);
+			File.WriteAllLines(Path.Combine(data, "D20261200.txt"),
+				Enumerable.Range(20000, 2000).Select(code => code + ",20261201," + string.Join(",", Enumerable.Range(0, 5).Select(i => random.Next(100000)))));
+			using (Session session = new Session(data, pause: 400))
 			{
-				session.Answer(Ask, DialogResult.Yes)
-					.Then<DPfDownload>(form => Session.Click(form, "cmdCancel"))
+				session.Answer(Ask, DialogResult.Yes).Answer(Ask, DialogResult.Yes)
+					.Then(() => Session.Shown<DPfDownload>() != null && ((ProgressBar)Session.Shown<DPfDownload>().Controls.Find("progressBar1", true)[0]).Value > 0,
+						() => Session.Click(Session.Shown<DPfDownload>(), "cmdCancel"))
 					.AfterMessage("中止しました。", () =>
 					{
 						Assert.Null(Session.Shown<DPfDownload>());
-						Application.Exit();
-					});
+						Assert.Equal("2026/11/30 00:00:00", Session.Value(Session.ChartMdb, Updated));
+						Assert.Equal("", Session.Value(Session.UserMdb, LastDate));
+						Session.DoubleClickTray();
+					})
+					.Then(() => Session.Shown<DPfDownload>() != null && Session.Shown<DPfDownload>().Controls.Find("cmdEnd", true)[0].Visible,
+						() => Session.Click(Session.Shown<DPfDownload>(), "cmdEnd"));
 				session.Run("-e");
-				Assert.Equal(new[] { Ask, "中止しました。" }, session.Messages);
-				Assert.Equal("2026/11/30 00:00:00", Session.Value(Session.ChartMdb, Updated));
-				Assert.Equal("", Session.Value(Session.UserMdb, LastDate));
+				Assert.Equal(new[] { Ask, "中止しました。", Ask, "ダウンローダーを終了してよろしいですか？" }, session.Messages);
+				Assert.Equal(2012, Session.Rows());
+				Assert.Equal("2026/12/03 00:00:00", Session.Value(Session.ChartMdb, Updated));
 			}
+			Directory.Delete(data, true);
 		}
 
 		[Fact]
