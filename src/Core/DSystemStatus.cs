@@ -28,7 +28,7 @@ namespace Downloader.Core
 		private bool mLogined;				// ログインしているかどうか
 
 		private ArrayList[] mDGIPArray;		// データ取得用 IP アドレスの一覧
-		private int mCurrent;				// 現在使用しているインデックス
+		private int[] mCurrent;				// 現在使用しているインデックス（データ取得元ごと）
 
 		private ArrayList mLoginUrlArray;	// ログイン用 URL の一覧
 		private int mLoginUrlCurrent;		// 現在使用しているインデックス
@@ -182,7 +182,7 @@ namespace Downloader.Core
 			{
 				mDGIPArray[i] = new ArrayList();
 			}
-			mCurrent = 0;
+			mCurrent = new int[mDGIPArray.Length];
 
 			mLoginUrlArray = new ArrayList();
 			mLoginUrlCurrent = 0;
@@ -370,10 +370,12 @@ namespace Downloader.Core
 			catch(IOException ioe)
 			{
 				ErrorExitSystem(ioe);
+				return false;
 			}
 			catch(SecurityException se)
 			{
 				ErrorExitSystem(se);
+				return false;
 			}
 
 			return true;
@@ -420,9 +422,9 @@ namespace Downloader.Core
 		{
 			try
 			{
-				// One index, mCurrent, is shared by all bender lists. A list shorter than the
-				// current position throws here, and the application exits.
-				return (DIPAddress)mDGIPArray[(int)bender][mCurrent];
+				// Each bender list keeps its own index, so advancing one list never moves another
+				// past its end. An empty list throws here, and the application exits.
+				return (DIPAddress)mDGIPArray[(int)bender][mCurrent[(int)bender]];
 			}
 			catch(Exception e)
 			{
@@ -434,8 +436,8 @@ namespace Downloader.Core
 		protected void AddDGIPAddress(DIPAddress ip, DConstFormStatus.DATA_BENDER bender)
 		{
 			mDGIPArray[(int)bender].Add(ip);
-			// Adding an address restarts rotation from the first entry.
-			mCurrent = 0;
+			// Adding an address restarts that list's rotation from the first entry.
+			mCurrent[(int)bender] = 0;
 		}
 
 		public void ShuffleDGIPAddress(DConstFormStatus.DATA_BENDER bender)
@@ -445,14 +447,14 @@ namespace Downloader.Core
 
 		/// <summary>
 		/// Returns true when the index wraps back to 0, which means every address has been tried
-		/// once. The index advances for all benders, not only the one passed in.
+		/// once. Only the index of the bender passed in advances.
 		/// </summary>
 		public bool MoveNextIPAddress(DConstFormStatus.DATA_BENDER bender)
 		{
-			mCurrent++;
-			if(mDGIPArray[(int)bender].Count <= mCurrent)
+			mCurrent[(int)bender]++;
+			if(mDGIPArray[(int)bender].Count <= mCurrent[(int)bender])
 			{
-				mCurrent = 0;
+				mCurrent[(int)bender] = 0;
 				return true;
 			}
 			return false;
@@ -511,9 +513,10 @@ namespace Downloader.Core
 
 			array.Clear();
 			int max = stack.Count;
+			Random random = new Random(unchecked((int)DateTime.Now.Ticks));
 			for(int i=0 ;i<max ;i++)
 			{
-				int index = new Random(unchecked((int)DateTime.Now.Ticks)).Next(0, stack.Count);
+				int index = random.Next(0, stack.Count);
 				array.Add(stack[index]);
 				stack.RemoveAt(index);
 			}

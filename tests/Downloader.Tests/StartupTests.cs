@@ -101,6 +101,8 @@ namespace Downloader.Tests
 				Assert.Equal("127.0.0.1:" + session.Port, first);
 				Assert.False(status.MoveNextIPAddress(DConstFormStatus.DATA_BENDER.NONE));
 				Assert.Equal(8651, status.GetDGIPAddress(DConstFormStatus.DATA_BENDER.NONE).Port);
+				// each bender keeps its own place: the one-address list is not moved past its end
+				Assert.Equal(8652, status.GetDGIPAddress(DConstFormStatus.DATA_BENDER.Jiji).Port);
 				Assert.True(status.MoveNextIPAddress(DConstFormStatus.DATA_BENDER.NONE));
 				Assert.Equal(session.Port, status.GetDGIPAddress(DConstFormStatus.DATA_BENDER.NONE).Port);
 
