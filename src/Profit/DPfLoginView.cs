@@ -316,7 +316,8 @@ namespace Downloader.Profit
 		private string GetAspUrl()
 		{
 			string url = DSystemStatus.Instance.GetLoginUrl();
-			string head = "http://";
+			// スキームのない URL は暗号化された https で接続する（パスワードを送るため）
+			string head = "https://";
 			if(url.StartsWith("http://"))
 			{
 				head = "";

@@ -1,5 +1,8 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Windows.Forms;
 using Downloader.Core;
 using Downloader.Profit;
@@ -85,6 +88,40 @@ namespace Downloader.Tests
 					"ログインエラー:\nユーザーIDもしくはパスワードが誤っています", "ログインエラー:\nサーバーに接続できません"
 				}, session.Messages);
 				Assert.False(DSystemStatus.Instance.Logined);
+			}
+		}
+
+		[Fact]
+		public void LoginUrlWithoutSchemeIsReachedOverHttps()
+		{
+			if (Child.Spawn(this)) return;
+			using (Session session = new Session())
+			{
+				// a listener that keeps the first bytes of each connection, then closes it
+				TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+				listener.Start();
+				Session.Execute(Session.UserMdb, "UPDATE IP_M SET ip_adress = ? WHERE server_type = '1'", "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/login");
+				StringBuilder received = new StringBuilder();
+				new System.Threading.Thread(() =>
+				{
+					while (true)
+					{
+						using (TcpClient client = listener.AcceptTcpClient())
+						{
+							byte[] buffer = new byte[4096];
+							int read = client.GetStream().Read(buffer, 0, buffer.Length);
+							lock (received) received.Append(Encoding.ASCII.GetString(buffer, 0, read));
+						}
+					}
+				}) { IsBackground = true }.Start();
+				session.Then(LogIn("user0001", "pass0001")).AfterMessages(1, () => Session.Click(Session.Shown<DPfLoginView>(), "btnCancel"));
+				session.Run("-s");
+				Assert.Equal(new[] { "ログインエラー:\nサーバーに接続できません" }, session.Messages);
+				lock (received)
+				{
+					Assert.StartsWith("\u0016", received.ToString());		// a TLS handshake
+					Assert.DoesNotContain("pass0001", received.ToString());
+				}
 			}
 		}
 

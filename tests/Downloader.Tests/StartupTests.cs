@@ -111,7 +111,7 @@ namespace Downloader.Tests
 				urls[1] = status.GetLoginUrl();
 				Assert.True(status.MoveNextLoginUrl());
 				Assert.Equal(urls[0], status.GetLoginUrl());
-				Assert.Equal(new[] { "127.0.0.1:" + session.Port + "/login", "other/login" }, urls.OrderBy(u => u));
+				Assert.Equal(new[] { "http://127.0.0.1:" + session.Port + "/login", "other/login" }, urls.OrderBy(u => u));
 				status.ShuffleLoginUrl();
 				Assert.Equal(urls.OrderBy(u => u), new[] { status.GetLoginUrl(), status.MoveNextLoginUrl() ? null : status.GetLoginUrl() }.OrderBy(u => u));
 			}
