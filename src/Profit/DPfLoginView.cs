@@ -7,6 +7,7 @@ using System.Text;
 using System.Data;
 using System.Data.OleDb;
 using System.Net;
+using System.Security.Cryptography;
 using Downloader.Core;
 
 
@@ -407,7 +408,7 @@ namespace Downloader.Profit
 				while(selDr.Read())
 				{
 					id = selDr.GetString(0).Trim();
-					pw = selDr.GetString(1).Trim();
+					pw = UnprotectPassword(selDr.GetString(1).Trim());
 				}
 				returnValue = id + "," + pw;
 				selDr.Close();
@@ -427,12 +428,35 @@ namespace Downloader.Profit
 				OleDbCommand selCmd = userCon.CreateCommand();
 				selCmd.CommandText = "UPDATE ESTABLISHMENT SET user_id = ?, user_pw = ? WHERE id = 0";		//問合せ文
 				selCmd.Parameters.AddWithValue("@user_id", (object)id ?? DBNull.Value);
-				selCmd.Parameters.AddWithValue("@user_pw", (object)pw ?? DBNull.Value);
+				selCmd.Parameters.AddWithValue("@user_pw", pw == null ? (object)DBNull.Value : ProtectPassword(pw));
 				selCmd.ExecuteNonQuery();
 				userCon.Close();
 			}
 			catch
 			{
+			}
+		}
+
+		//記憶するパスワードはこのユーザーだけが戻せる形に暗号化する
+		private string ProtectPassword(string pw)
+		{
+			return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(pw), null, DataProtectionScope.CurrentUser));
+		}
+
+		//記憶したパスワードを戻す（暗号化せずに記憶した以前の値はそのまま使う）
+		private string UnprotectPassword(string pw)
+		{
+			try
+			{
+				return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(pw), null, DataProtectionScope.CurrentUser));
+			}
+			catch(FormatException)
+			{
+				return pw;
+			}
+			catch(CryptographicException)
+			{
+				return pw;
 			}
 		}
 

@@ -139,7 +139,8 @@ namespace Downloader.Tests
 					.Then(() => Session.Resident() != null, Application.Exit);
 				session.Run("-s");
 				Assert.Equal("user0001", Session.Value(Session.UserMdb, "SELECT user_id FROM ESTABLISHMENT WHERE id = 0"));
-				Assert.Equal("pass0001", Session.Value(Session.UserMdb, "SELECT user_pw FROM ESTABLISHMENT WHERE id = 0"));
+				// the password is kept encrypted, and filled in as typed on the next start
+				Assert.DoesNotContain("pass0001", Session.Value(Session.UserMdb, "SELECT user_pw FROM ESTABLISHMENT WHERE id = 0"));
 
 				session.Then<DPfLoginView>(form =>
 				{
