@@ -401,18 +401,22 @@ namespace Downloader.Profit
 			string pw = "";
 			try
 			{
-				OleDbConnection userCon = DSystemStatus.Instance.ADOConnectUserMDB();
-				OleDbCommand selCmd = userCon.CreateCommand();
-				selCmd.CommandText = "SELECT user_id, user_pw FROM ESTABLISHMENT WHERE id = 0";		//問合せ文
-				OleDbDataReader selDr = selCmd.ExecuteReader(); //データリーダ
-				while(selDr.Read())
+				using(OleDbConnection userCon = DSystemStatus.Instance.ADOConnectUserMDB())
 				{
-					id = selDr.GetString(0).Trim();
-					pw = UnprotectPassword(selDr.GetString(1).Trim());
+					OleDbCommand selCmd = userCon.CreateCommand();
+					selCmd.CommandText = "SELECT user_id, user_pw FROM ESTABLISHMENT WHERE id = 0";		//問合せ文
+					using(OleDbDataReader selDr = selCmd.ExecuteReader()) //データリーダ
+					{
+						while(selDr.Read())
+						{
+							id = selDr.GetString(0).Trim();
+							pw = UnprotectPassword(selDr.GetString(1).Trim());
+						}
+						returnValue = id + "," + pw;
+						selDr.Close();
+					}
+					userCon.Close();
 				}
-				returnValue = id + "," + pw;
-				selDr.Close();
-				userCon.Close();
 			}
 			catch
 			{
@@ -424,13 +428,15 @@ namespace Downloader.Profit
 		{
 			try
 			{
-				OleDbConnection userCon = DSystemStatus.Instance.ADOConnectUserMDB();
-				OleDbCommand selCmd = userCon.CreateCommand();
-				selCmd.CommandText = "UPDATE ESTABLISHMENT SET user_id = ?, user_pw = ? WHERE id = 0";		//問合せ文
-				selCmd.Parameters.AddWithValue("@user_id", (object)id ?? DBNull.Value);
-				selCmd.Parameters.AddWithValue("@user_pw", pw == null ? (object)DBNull.Value : ProtectPassword(pw));
-				selCmd.ExecuteNonQuery();
-				userCon.Close();
+				using(OleDbConnection userCon = DSystemStatus.Instance.ADOConnectUserMDB())
+				{
+					OleDbCommand selCmd = userCon.CreateCommand();
+					selCmd.CommandText = "UPDATE ESTABLISHMENT SET user_id = ?, user_pw = ? WHERE id = 0";		//問合せ文
+					selCmd.Parameters.AddWithValue("@user_id", (object)id ?? DBNull.Value);
+					selCmd.Parameters.AddWithValue("@user_pw", pw == null ? (object)DBNull.Value : ProtectPassword(pw));
+					selCmd.ExecuteNonQuery();
+					userCon.Close();
+				}
 			}
 			catch
 			{
