@@ -185,36 +185,41 @@ namespace Downloader.Profit
 		{
 			try
 			{
-				OleDbConnection conn = DSystemStatus.Instance.ADOConnectChartMDB();
-				// Returns null when there is no connection or on any exception, and an empty list
-				// when no stock has the flag.
-				if (conn == null)
+				using (OleDbConnection conn = DSystemStatus.Instance.ADOConnectChartMDB())
 				{
-					return null;
-				}
-				OleDbCommand cmd = conn.CreateCommand();
-				cmd.CommandText = "Select ST.stock_code,ST.data_flag From STOCK_M AS ST  Where ST.data_flag = ? ";
-				// OleDb binds "?" parameters by position, so the name plays no part in matching. A
-				// null flag becomes an empty string.
-				cmd.Parameters.AddWithValue("@data_flag", data_flg ?? "");
+					// Returns null when there is no connection or on any exception (the using blocks
+					// close the reader and the connection then too), and an empty list when no stock
+					// has the flag.
+					if (conn == null)
+					{
+						return null;
+					}
+					OleDbCommand cmd = conn.CreateCommand();
+					cmd.CommandText = "Select ST.stock_code,ST.data_flag From STOCK_M AS ST  Where ST.data_flag = ? ";
+					// OleDb binds "?" parameters by position, so the name plays no part in matching. A
+					// null flag becomes an empty string.
+					cmd.Parameters.AddWithValue("@data_flag", data_flg ?? "");
 				
-				OleDbDataReader reader = cmd.ExecuteReader();
+					using (OleDbDataReader reader = cmd.ExecuteReader())
+					{
 
-				// 銘柄コードを取得する
+						// 銘柄コードを取得する
 
-				ArrayList DLcom = new ArrayList();
-				mdbBuf	buf;
+						ArrayList DLcom = new ArrayList();
+						mdbBuf	buf;
 										
-				while (reader.Read() == true)
-				{
-					buf =  new mdbBuf();
-					if (reader.IsDBNull(0) == false) buf.stockCode = reader.GetString(0);                        // STOCK_M.STOCK_CODE
-					if (reader.IsDBNull(1) == false) buf.data_flag = reader.GetString(1);                        // STOCK_M.DATA_FLAG
-				    DLcom.Add(buf);
+						while (reader.Read() == true)
+						{
+							buf =  new mdbBuf();
+							if (reader.IsDBNull(0) == false) buf.stockCode = reader.GetString(0);                        // STOCK_M.STOCK_CODE
+							if (reader.IsDBNull(1) == false) buf.data_flag = reader.GetString(1);                        // STOCK_M.DATA_FLAG
+						    DLcom.Add(buf);
+						}
+						reader.Close();
+						conn.Close();
+						return DLcom;
+					}
 				}
-				reader.Close();
-				conn.Close();
-				return DLcom;
 			
 			}
 			catch
