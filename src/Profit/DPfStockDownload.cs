@@ -460,7 +460,7 @@ namespace Downloader.Profit
 			lblProgFileCount.Text = "";
 			lblMdbRestTime.Text = "";
 
-			if (e.fileSize.Length < 0)
+			if (e.fileSize.Length == 0)
 			{
 				DSetupMgr.Instance.ShowMessage("すでに全データを取得済みです。", DSetupMgr.Instance.AppName + " ダウンローダー",
 				    MessageBoxButtons.OK, MessageBoxIcon.Information);
