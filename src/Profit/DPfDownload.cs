@@ -590,6 +590,8 @@ namespace Downloader.Profit {
             // gives 100,000 B/s. With 3,000,000 in total, 2,000,000 remain, so rest is 20 s and
             // the text reads "20 秒（2.86 MB 中の 977 KB をコピーしました）".
             data = ((double)mListProgDetailSize / time);
+            // Nothing received yet gives no rate to divide by; this update is skipped.
+            if(data == 0) return;
             rest  = (int)((double)interval/data);
             // For example, rest = 3725 splits into 1 hour, 2 minutes and 5 seconds. Hours and
             // minutes are omitted while zero, but seconds always appear.
@@ -647,6 +649,7 @@ namespace Downloader.Profit {
 
             interval = mDataTotalFileSize - mDataProgDetailSize;
             data = ((double)mDataProgDetailSize/time);
+            if(data == 0) return;
             rest  = (int)((double)interval/data);
 
             rHour = rest / 3600;

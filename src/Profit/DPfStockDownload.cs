@@ -909,6 +909,11 @@ namespace Downloader.Profit
 			// Speed in bytes per second. Example: 10 s elapsed with 2,000,000 of 5,000,000 bytes
 			// done gives 200,000 B/s. The remaining 3,000,000 B then take 15 s.
 			RestTime = mListProgDetailSize / RestTime;          // 速度
+			// Nothing received yet gives no speed to divide by; this update is skipped.
+			if (RestTime == 0)
+			{
+				return;
+			}
 
 			i = (int)(RestSize / RestTime);               // 残り秒数
 			// Example: 3725 s gives 1 hour, 2 minutes, 5 seconds. Hours show only when nonzero,
