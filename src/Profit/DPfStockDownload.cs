@@ -41,6 +41,7 @@ namespace Downloader.Profit
         private int mDataTotalFileSize = 0;
         private int mDataProgressSize;
         private int mDataProgDetailSize;
+        private int mDataStartSize;     // bytes registered before this stock's registration began
         private int mProgFileCount;
         private int mListTotalFileSize = 0;
         private int mListProgressSize;
@@ -343,6 +344,7 @@ namespace Downloader.Profit
 			{
 				mDataRestChecker.Enabled = true;
 				mDataStartTime = Environment.TickCount;
+				mDataStartSize = mDataProgressSize;
 				lblMdbTitle.Text = "データベースへの登録：";
 				lblMdbTimeTitle.Text = "推定残り時間：";
 				mProgFileCount = 0;
@@ -994,7 +996,9 @@ namespace Downloader.Profit
 			}
 
 			RestFileSize = mDataTotalFileSize - mDataProgDetailSize;   // 残りファイルサイズ
-			RestTime = mDataProgDetailSize / RestTime;              // 速度
+			// The byte counts run on over all stocks while the time starts with this stock, so
+			// the speed counts only this stock's bytes.
+			RestTime = (mDataProgDetailSize - mDataStartSize) / RestTime;              // 速度
 
 			// The integer division below needs a whole-number speed of at least 1 B/s. A slower
 			// speed skips this update.
