@@ -286,9 +286,11 @@ namespace Downloader.Profit
                     {
                         while (adoDr.Read())
                         {
-                            // GetString throws on a null ip_adress, and nothing here catches that
-                            // exception. The login URL query below skips nulls with IsDBNull
-                            // instead.
+                            // A null ip_adress is skipped, as the login URL query below does.
+                            if (adoDr.IsDBNull(0))
+                            {
+                                continue;
+                            }
                             string wIpAddress = adoDr.GetString(0).Trim();
 
                             // IPアドレスの分割
