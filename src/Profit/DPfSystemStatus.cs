@@ -306,7 +306,7 @@ namespace Downloader.Profit
                                     string wIp = "";		// IPアドレス
                                     // Port 80 is used when the entry has no second field.
                                     int wPort = 80;			// ポート番号
-                                    wIp = wIp = wIpPort[0];
+                                    wIp = wIpPort[0];
 
                                     if (wIpPort.Length >= 2)
                                     {
