@@ -668,9 +668,6 @@ namespace Downloader.Profit
 					using(OleDbDataReader reader = cmd.ExecuteReader()){
 						bRet = reader.Read();
 						if(bRet && !reader.IsDBNull(0)){
-							// This first read's result is discarded; the value used is read again
-							// on the next line.
-							reader.GetDateTime(0);
 							string sDT = DFormatDateTime.ToString(reader.GetDateTime(0), "yyyy/MM/dd");
 							// The date is reduced to an integer of form yyyyMMdd, e.g. 2024/05/01
 							// becomes 20240501, which is sent as the list request's update time.
