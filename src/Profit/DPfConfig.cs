@@ -368,8 +368,8 @@ namespace Downloader.Profit
 			this.Name = "DPfConfig";
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
 			this.Text = "設定";
-			this.Closing += new System.ComponentModel.CancelEventHandler(this.DPfDownload_Closing);
-			this.Load += new System.EventHandler(this.DPfDownload_Load);
+			this.Closing += new System.ComponentModel.CancelEventHandler(this.DPfConfig_Closing);
+			this.Load += new System.EventHandler(this.DPfConfig_Load);
 			this.groupBox2.ResumeLayout(false);
 			this.groupBox1.ResumeLayout(false);
 			this.ResumeLayout(false);
@@ -621,7 +621,7 @@ namespace Downloader.Profit
 		/// <summary>
 		/// 初回起動時のデータを取得する
 		/// </summary>
-		private void DPfDownload_Load(object sender, System.EventArgs e)
+		private void DPfConfig_Load(object sender, System.EventArgs e)
 		{
 			//データ取得出来ない場合
 			if(!GetDLSet())
@@ -777,7 +777,7 @@ namespace Downloader.Profit
 
 		#endregion
 
-		private void DPfDownload_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+		private void DPfConfig_Closing(object sender, System.ComponentModel.CancelEventArgs e)
 		{
 		}
 

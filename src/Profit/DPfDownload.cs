@@ -963,8 +963,8 @@ namespace Downloader.Profit {
             this.Name = "DPfDownload";
             this.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
             this.Text = "ダウンロード中";
-            this.Closing += new System.ComponentModel.CancelEventHandler(this.DPfConfig_Closing_1);
-            this.Load += new System.EventHandler(this.DPfConfig_Load);
+            this.Closing += new System.ComponentModel.CancelEventHandler(this.DPfDownload_Closing);
+            this.Load += new System.EventHandler(this.DPfDownload_Load);
             this.ResumeLayout(false);
 
         }
@@ -1009,7 +1009,7 @@ namespace Downloader.Profit {
         #endregion
 
         #region タイマー
-        private void DPfConfig_Load(object sender, System.EventArgs e)
+        private void DPfDownload_Load(object sender, System.EventArgs e)
         {
             ClearDLState();
         }
@@ -1041,7 +1041,7 @@ namespace Downloader.Profit {
                 mMain.AppExit();
             }
         }
-        private void DPfConfig_Closing_1(object sender, System.ComponentModel.CancelEventArgs e)
+        private void DPfDownload_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             // Closing a visible form is turned into hiding, so the instance and its communicator
             // subscriptions survive for the next download. A hidden form closes normally.

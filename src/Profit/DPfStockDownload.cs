@@ -1254,8 +1254,8 @@ namespace Downloader.Profit
 			this.Name = "DPfStockDownload";
 			this.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
 			this.Text = "ダウンロード中";
-			this.Closing += new System.ComponentModel.CancelEventHandler(this.DPfConfig_Closing_1);
-			this.Load += new System.EventHandler(this.DPfConfig_Load);
+			this.Closing += new System.ComponentModel.CancelEventHandler(this.DPfStockDownload_Closing);
+			this.Load += new System.EventHandler(this.DPfStockDownload_Load);
 			this.ResumeLayout(false);
 
 		}
@@ -1300,7 +1300,7 @@ namespace Downloader.Profit
 			Application.Exit();
 		}
 
-		private void DPfConfig_Load(object sender, System.EventArgs e)
+		private void DPfStockDownload_Load(object sender, System.EventArgs e)
 		{
 			ClearDLState();
 		}
@@ -1434,7 +1434,7 @@ namespace Downloader.Profit
 			}
 		}
 
-        private void DPfConfig_Closing_1(object sender, System.ComponentModel.CancelEventArgs e)
+        private void DPfStockDownload_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             // A visible window hides instead of closing, so the form and its controls remain for
             // communicator events that still arrive. Only a hidden form actually closes.
