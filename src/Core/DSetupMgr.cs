@@ -356,8 +356,7 @@ namespace Downloader.Core
                 get {
                     // Parses on every read and throws when the stored value is a host name rather
                     // than a numeric address; Domain returns the raw text.
-                    IPAddress retIP = IPAddress.Parse(mIP);
-                    return retIP;
+                    return IPAddress.Parse(mIP);
                 }
             }
 

@@ -556,8 +556,7 @@ namespace Downloader.Core
 				// not in the constructor.
 				get
 				{
-					IPAddress IP = IPAddress.Parse(mIPAddress);
-					return IP;
+					return IPAddress.Parse(mIPAddress);
 				}
 			}
 			

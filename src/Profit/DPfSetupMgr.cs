@@ -120,10 +120,9 @@ namespace Downloader.Profit
                             if( !reader.IsDBNull ( 0 ) && !reader.IsDBNull ( 1 ) ) 
                             {
                                 string IPDirectory       = reader.GetString( 0 ).Trim();
-                                string TmpIP             = IPDirectory;
                                 // Entries have the form host[:port][/directory]. Text after a
                                 // second colon is ignored.
-                                string[] Temp            = TmpIP.Split( ':' );                            
+                                string[] Temp            = IPDirectory.Split( ':' );                            
 
  
                                 string commAddress;   //주소
