@@ -122,7 +122,7 @@ namespace Downloader.Profit
                                 string IPDirectory       = reader.GetString( 0 ).Trim();
                                 // Entries have the form host[:port][/directory]. Text after a
                                 // second colon is ignored.
-                                string[] Temp            = IPDirectory.Split( ':' );                            
+                                string[] AddressParts    = IPDirectory.Split( ':' );                            
 
  
                                 string commAddress;   //주소
@@ -138,7 +138,7 @@ namespace Downloader.Profit
                                 {                           
                                     // No colon, e.g. "host/dir", gives host "host", port 80 and
                                     // directory "dir".
-                                    if( Temp.Length == 1 ) 
+                                    if( AddressParts.Length == 1 ) 
                                     {
                                         int index       = IPDirectory.IndexOf("/");
                                         // The test is index > 0, so an entry that begins with "/"
@@ -153,18 +153,18 @@ namespace Downloader.Profit
                                             commAddress = IPDirectory;
                                         }
                                     }
-                                    else if( Temp.Length >= 2 ) 
+                                    else if( AddressParts.Length >= 2 ) 
                                     {
-                                        commAddress = Temp[0];
-                                        int index       = Temp[1].IndexOf("/");
+                                        commAddress = AddressParts[0];
+                                        int index       = AddressParts[1].IndexOf("/");
                                         if( index > 0 ) 
                                         {
-                                            port    = Convert.ToInt32( Temp[1].Substring( 0, index ) );
-                                            directory = Temp[1].Substring( index + 1 );
+                                            port    = Convert.ToInt32( AddressParts[1].Substring( 0, index ) );
+                                            directory = AddressParts[1].Substring( index + 1 );
                                         }
                                         else 
                                         {
-                                            port    = Convert.ToInt32( Temp[1] );
+                                            port    = Convert.ToInt32( AddressParts[1] );
                                         }
                                     }
                                     else 
