@@ -581,7 +581,7 @@ namespace Downloader.Profit {
 
             // TickCount is an int that wraps about every 24.9 days. Because the start is kept as a
             // double, a wrap between start and now gives a negative elapsed time.
-            time = ((double)(Environment.TickCount-mListStartTime)) / 1000;
+            time = (Environment.TickCount-mListStartTime) / 1000;
             // Guards the rate division when less than one tick has passed since the start.
             if(time == 0) return;
 
@@ -589,10 +589,10 @@ namespace Downloader.Profit {
             // Average bytes per second since the start. For example, 1,000,000 bytes done in 10 s
             // gives 100,000 B/s. With 3,000,000 in total, 2,000,000 remain, so rest is 20 s and
             // the text reads "20 秒（2.86 MB 中の 977 KB をコピーしました）".
-            data = ((double)mListProgDetailSize / time);
+            data = mListProgDetailSize / time;
             // Nothing received yet gives no rate to divide by; this update is skipped.
             if(data == 0) return;
-            rest  = (int)((double)interval/data);
+            rest  = (int)(interval/data);
             // For example, rest = 3725 splits into 1 hour, 2 minutes and 5 seconds. Hours and
             // minutes are omitted while zero, but seconds always appear.
             rHour = rest / 3600;
@@ -644,13 +644,13 @@ namespace Downloader.Profit {
             int rHour, rMin, rSec;
             string msg = "";
 
-            time = ((double)(Environment.TickCount-mDataStartTime)) / 1000;
+            time = (Environment.TickCount-mDataStartTime) / 1000;
             if(time == 0) return;
 
             interval = mDataTotalFileSize - mDataProgDetailSize;
-            data = ((double)mDataProgDetailSize/time);
+            data = mDataProgDetailSize/time;
             if(data == 0) return;
-            rest  = (int)((double)interval/data);
+            rest  = (int)(interval/data);
 
             rHour = rest / 3600;
             rMin  = (rest / 60) % 60;

@@ -359,7 +359,7 @@ namespace Downloader.Profit
 							sr.Close();
 							return user;
 						case "OK2":
-							user.GroupID = System.Convert.ToString(sr.ReadLine());
+							user.GroupID = sr.ReadLine();
 							user.Level_1 = System.Convert.ToInt32(sr.ReadLine());
 							user.Level_2 = System.Convert.ToInt32(sr.ReadLine());
 							user.CompanyCode = sr.ReadLine();
