@@ -562,11 +562,11 @@ namespace Downloader.Profit {
 
         #region プライベートメソッド
         //月次ファイルに更新があった場合：false　月次ファイルに更新がなかった場合：true
-        private bool ChkDLFile(System.Collections.ArrayList mArrTimingFlg, int fileCount)
+        private bool ChkDLFile(System.Collections.ArrayList arrTimingFlg, int fileCount)
         {
             for (int i = 0; i < fileCount; i++)
             {
-                if ((int)mArrTimingFlg[i] == 2) return false;
+                if ((int)arrTimingFlg[i] == 2) return false;
             }
             return true;
         }
