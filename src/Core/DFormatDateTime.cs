@@ -28,7 +28,7 @@ namespace Downloader.Core
 		public static string ToString(DateTime dt, string fmt)
 		{
 			//高速化のために辞書型オブジェクトにフォーマット文字列を登録する
-			if (SharedState.SharedTable == null)
+			if (SharedState.FormatTable == null)
 			{
 				//文字列フォーマットの生成
 				const string  YMDHMS   = "yyyy/MM/dd HH:mm:ss";
@@ -80,14 +80,14 @@ namespace Downloader.Core
 
 				// The table is built once and shared; the check above is not locked, so two first
 				// calls at once may both build it, which leaves equal contents.
-				SharedState.SharedTable = hfmt;
+				SharedState.FormatTable = hfmt;
 			}
 
 			//返却するための文字列
 			string retStr = "";
 
 			//登録されていないフォーマットの場合は例外を発生させる
-			object index = (fmt != null) ? SharedState.SharedTable[fmt] : null;
+			object index = (fmt != null) ? SharedState.FormatTable[fmt] : null;
 			// Null, empty or unregistered format strings all end up here with a FormatException.
 			if (index == null)
 			{

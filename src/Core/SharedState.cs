@@ -14,6 +14,6 @@ namespace Downloader.Core
 		/// <summary>
 		/// DFormatDateTime のフォーマット文字列表（初回呼び出し時に作成）
 		/// </summary>
-		public static Hashtable SharedTable = null;
+		public static Hashtable FormatTable = null;
 	}
 }
